@@ -21,9 +21,11 @@ namespace PsrApi.Tests
 
         private readonly WebApplication _server = PsrServerHost.Start(0);
 
+        public string Address => _server.Urls.First() + "/";
+
         public PsrApi Connect(Guid userId, byte[] privateKey = null)
         {
-            return new PsrApi(_server.Urls.First() + "/", userId, privateKey ?? RSA.Create().ExportPkcs8PrivateKey());
+            return new PsrApi(Address, userId, privateKey ?? RSA.Create().ExportPkcs8PrivateKey());
         }
 
         public void Dispose()

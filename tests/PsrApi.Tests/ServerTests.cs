@@ -1,12 +1,14 @@
 /*
- * The server jobs J5-J10 through PsrApi against the server stand-in: policies, reading rights,
- * changing rights, the connection's own rights, reading roles and changing roles. Each test works
- * on fresh data items, so the tests share one server.
+ * The server jobs J5-J12 through PsrApi against the server stand-in: policies, reading rights,
+ * changing rights, the connection's own rights, reading roles, changing roles, resolving pending
+ * right tasks and live notifications. Each test works on fresh data items, so the tests share one
+ * server.
  */
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Threading.Tasks;
 using PsrApi.Data;
 using PsrApi.Data.Behaviours;
@@ -21,6 +23,7 @@ namespace PsrApi.Tests
     [Collection("server")]
     public class ServerTests
     {
+        private readonly ServerFixture _server;
         private readonly PsrApi _alice;
         private readonly PsrApi _bob;
         private readonly RightManager _rights;
@@ -28,6 +31,7 @@ namespace PsrApi.Tests
 
         public ServerTests(ServerFixture server)
         {
+            _server = server;
             _alice = server.Connect(Alice);
             _bob = server.Connect(Bob);
             _rights = _alice.RightManager;
@@ -178,6 +182,61 @@ namespace PsrApi.Tests
             var filter = new PsrListFilter { SearchText = name };
             Assert.Empty(await roles.GetRoleList(filter));
             Assert.Single(await roles.GetRoleList(filter, new PsrBehaviours { IncludeDeleted = true }));
+        }
+
+        [Fact]
+        public async Task ResolvesPendingTaskByRewrappingTheRightKey()
+        {
+            using var aliceKey = RSA.Create();
+            using var roleKey = RSA.Create();
+            var alice = _server.Connect(Alice, aliceKey.ExportPkcs8PrivateKey());
+            var rightKey = RandomNumberGenerator.GetBytes(32);
+            await alice.RightManager.AddLegitimateDataRight(_item, Alice, PsrRights.Read);
+            await alice.RightManager.UpdateLegitimateDataRightKey(_item, Alice, aliceKey.Encrypt(rightKey, RSAEncryptionPadding.OaepSHA256));
+            var role = await alice.RoleManager.AddRole(new PsrRole { Name = "Keyed" + _item }, roleKey.ExportSubjectPublicKeyInfo(), null);
+            await alice.RightManager.AddLegitimateDataRight(_item, role.Id, PsrRights.Read);
+            // Bob holds no right key on the item, so his addition queues no task.
+            await _bob.RightManager.AddLegitimateDataRight(_item, Carol, PsrRights.Read);
+            Assert.Empty(await _bob.PendingRightManager.GetPendingDataRightTasksByDataId(_item));
+
+            await alice.PendingRightManager.ResolvePendingDataRightTasksByDataId(_item);
+            var stored = (await alice.RightManager.GetLegitimateDataRight(_item, role.Id, PsrRights.Read)).RightKey;
+            Assert.Equal(rightKey, roleKey.Decrypt(stored, RSAEncryptionPadding.OaepSHA256));
+            Assert.Empty(await alice.PendingRightManager.GetPendingDataRightTasksByDataId(_item));
+        }
+
+        private static Task<(object Sender, T Args)> Next<T>(Action<EventHandler<T>> subscribe)
+        {
+            var received = new TaskCompletionSource<(object, T)>(TaskCreationOptions.RunContinuationsAsynchronously);
+            subscribe((sender, args) => received.TrySetResult((sender, args)));
+            return received.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        }
+
+        [Fact]
+        public async Task ReceivesNotificationsCausedByAnotherConnection()
+        {
+            var events = _server.Connect(Carol).RealtimeEventManager;
+            var roleChanged = Next<PsrRealtimeEventRoleChangedArgs>(handler => events.RoleChanged += handler);
+            var containerChanged = Next<PsrRealtimeEventContainerChangedArgs>(handler => events.ContainerChanged += handler);
+            var message = Next<PsrRealtimeEventServerMessageArgs>(handler => events.ServerMessageReceived += handler);
+            var userChanged = Next<PsrRealtimeEventUserChangedArgs>(handler => events.UserChanged += handler);
+            var groupChanged = Next<PsrRealtimeEventGroupChangedArgs>(handler => events.GroupChanged += handler);
+            var bindingChanged = Next<PsrRealtimeEventDataBindingChangedArgs>(handler => events.DataBindingChanged += handler);
+
+            var role = await _alice.RoleManager.AddRole(new PsrRole { Name = "Notified" + _item }, null, null);
+            await _alice.RightManager.AddLegitimateDataRight(_item, Bob, PsrRights.Read);
+            await _bob.RightManager.RequestDataRight(_item, PsrEntityObjectType.Container);
+            using var operatorClient = new HttpClient();
+            foreach (var name in new[] { "UserChanged", "GroupChanged", "DataBindingChanged" })
+            {
+                (await operatorClient.PostAsync($"{_server.Address}operator/{name}/{Bob}", null)).EnsureSuccessStatusCode();
+            }
+
+            Assert.Equal((events, role.Id), ((await roleChanged).Sender, (await roleChanged).Args.Id));
+            Assert.Equal(_item, (await containerChanged).Args.Id);
+            Assert.Equal(_item, (await message).Args.Id);
+            Assert.Contains("bob", (await message).Args.Message);
+            Assert.Equal(new[] { Bob, Bob, Bob }, new[] { (await userChanged).Args.Id, (await groupChanged).Args.Id, (await bindingChanged).Args.Id });
         }
     }
 }
