@@ -373,11 +373,14 @@ namespace PsrApi.Managers
             while (password.Length < length)
             {
                 var currentSegmentPart = "";
+                // The separator slot goes before every segment but the first, and not before a last
+                // single letter, so the password never ends with a separator.
+                var separatorLength = counter == 0 || password.Length + 1 == length ? 0 : GetSeparatorExtraLength(separator);
                 // A segment stops at the segment length, or when one more character plus the
                 // separator slot would reach the total length. Example with length 8, 2 syllables
                 // and Hyphen: the first segment takes 4 letters, the second stops at 3 because 4 +
                 // 3 + 1 is not below 8, and the result with the hyphen has 8 characters.
-                while (currentSegmentPart.Length < segmentLength && password.Length + currentSegmentPart.Length + GetSeparatorExtraLength(separator) < length)
+                while (currentSegmentPart.Length < segmentLength && password.Length + currentSegmentPart.Length + separatorLength < length)
                 {
                     // charCounter runs across segments, so letters alternate consonant, vowel,
                     // consonant over the whole password, starting with a consonant.
@@ -399,7 +402,7 @@ namespace PsrApi.Managers
                 else
                 {
                     // The separator goes only between segments, never before the first one.
-                    password += (counter == 0 ? "" : SeparatorToString(separator)) + currentSegmentPart;
+                    password += (separatorLength == 0 ? "" : SeparatorToString(separator)) + currentSegmentPart;
                 }
                 counter++;
             }

@@ -100,6 +100,13 @@ namespace PsrApi.Tests
         }
 
         [Fact]
+        public void PhoneticPasswordEndsWithoutDanglingSeparator()
+        {
+            Assert.Matches("^[a-z]{8}$", _passwordManager.GeneratePhoneticPassword(8, 1, PasswordGeneratorSeparator.Hyphen));
+            Assert.Matches("^[a-z]{2}-[a-z]{2}-[a-z]{3}$", _passwordManager.GeneratePhoneticPassword(9, 4, PasswordGeneratorSeparator.Hyphen));
+        }
+
+        [Fact]
         public void PhoneticLeetSpeakAddsDigits()
         {
             var leet = string.Concat(Enumerable.Range(0, 20).Select(_ => PasswordManager.GeneratePhoneticPasswordStatic(12, 2, useLeetSpeak: true)));
