@@ -1,5 +1,5 @@
 /*
- * The password jobs J1-J4: strength, validation against a policy, policy passwords and phonetic
+ * The password jobs: strength, validation against a policy, policy passwords and phonetic
  * passwords, through PasswordManager as PsrApi exposes it and through its static calls.
  */
 using System.Collections.Generic;

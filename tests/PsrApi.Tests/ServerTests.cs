@@ -1,5 +1,5 @@
 /*
- * The server jobs J5-J12 through PsrApi against the server stand-in: policies, reading rights,
+ * The server jobs through PsrApi against the server stand-in: policies, reading rights,
  * changing rights, the connection's own rights, reading roles, changing roles, resolving pending
  * right tasks and live notifications. Each test works on fresh data items, so the tests share one
  * server.
