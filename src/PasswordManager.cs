@@ -324,8 +324,6 @@ namespace PsrApi.Managers
             {
                 return password;
             }
-            var categoriesCount = charCategories.Count;
-            var index = 0;
             // Makes up to 100 attempts. Each attempt builds PasswordLenght characters, picking a
             // category uniformly and then a character uniformly within it, and the first candidate
             // ValidatePassword accepts is kept. Picking the category first makes the 10 digits as
@@ -336,8 +334,7 @@ namespace PsrApi.Managers
                 {
                     var randomCategory = charCategories[_rnd.Next(charCategories.Count)];
                     var randomChar = GetRandomCharFromCharList(randomCategory);
-                    password += randomChar.ToString();
-                    index = index < categoriesCount - 1 ? index + 1 : 0;
+                    password += randomChar;
                 }
                 if (ValidatePassword(policy, password, usernames).IsValid)
                 {
@@ -488,7 +485,7 @@ namespace PsrApi.Managers
                 // difference entropy is taken over a single value and is therefore 0.
                 var diff = KeyDiff(password) + Differency(password);
                 // Only a nonzero sum is divided. A zero sum leaves the product at zero.
-                if (Math.Abs(Math.Abs(diff)) > 0)
+                if (Math.Abs(diff) > 0)
                 {
                     diff /= 32;
                 }
@@ -588,7 +585,7 @@ namespace PsrApi.Managers
                 table[tableIndex]++;
             }
 
-            for (var a = 0; a < 65535; a++)
+            for (var a = 0; a < table.Length; a++)
             {
                 if (table[a] != 0)
                 {
@@ -610,7 +607,7 @@ namespace PsrApi.Managers
                 return null;
             }
             // Encodes with Encoding.Default and widens each byte to an int for Entropy.
-            return System.Text.Encoding.Default.GetBytes(password).ToList().Select(x => (int)x).ToArray();
+            return Encoding.Default.GetBytes(password).Select(x => (int)x).ToArray();
         }
     }
 }

@@ -130,7 +130,7 @@ namespace PsrApi.Managers
         /// </summary>
         public Task<IEnumerable<PsrDataRight>> GetLegitimateDataRightsWithTemporalRights(Guid dataId, DateTime validFrom, DateTime validTo)
         {
-            return _psrApi.ServiceClient.GetLegitimateDataRightsWithTemporalRights(dataId, validFrom, validTo); ;
+            return _psrApi.ServiceClient.GetLegitimateDataRightsWithTemporalRights(dataId, validFrom, validTo);
         }
 
         public Task<IEnumerable<PsrDataRight>> GetLegitimateDataRightsWithoutDeleted(Guid dataId)
