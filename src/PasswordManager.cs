@@ -36,8 +36,8 @@ namespace PsrApi.Managers
         /// Letter pools for GeneratePhoneticPassword. Each Leet pool holds the plain letters plus
         /// some digits and is used when useLeetSpeak is true, so leet output can contain digits.
         /// </summary>
-        private readonly string[] _phoneticVocals = { "a", "e", "i", "o", "u" };
-        private readonly string[] _phoneticVocalsLeet = { "a", "e", "i", "o", "u", "1", "3", "0", "4" };
+        private readonly string[] _phoneticVowels = { "a", "e", "i", "o", "u" };
+        private readonly string[] _phoneticVowelsLeet = { "a", "e", "i", "o", "u", "1", "3", "0", "4" };
         private readonly string[] _phoneticConsonants = { "b", "d", "f", "g", "h", "j", "k", "l", "m", "n", "p", "r", "s", "t", "w", "z" };
         private readonly string[] _phoneticConsonantsLeet = { "b", "d", "f", "g", "h", "j", "k", "l", "m", "n", "p", "r", "s", "t", "w", "z", "8", "6", "5" };
         /// <summary>
@@ -278,9 +278,9 @@ namespace PsrApi.Managers
             if (policy.Numbers)
             {
                 // Add numbers to charCategories
-                var numberset = new HashSet<char>();
-                numberset.UnionWith(NumberChars);
-                charCategories.Add(numberset);
+                var numberSet = new HashSet<char>();
+                numberSet.UnionWith(NumberChars);
+                charCategories.Add(numberSet);
             }
             if (policy.UpperCase)
             {
@@ -442,7 +442,7 @@ namespace PsrApi.Managers
             }
             else
             {
-                nextChar = useLeet ? _phoneticVocalsLeet[_rnd.Next(_phoneticVocalsLeet.Length)] : _phoneticVocals[_rnd.Next(_phoneticVocals.Length)];
+                nextChar = useLeet ? _phoneticVowelsLeet[_rnd.Next(_phoneticVowelsLeet.Length)] : _phoneticVowels[_rnd.Next(_phoneticVowels.Length)];
             }
             return nextChar;
         }
@@ -483,7 +483,7 @@ namespace PsrApi.Managers
                 // This combines the entropy of keyboard-position differences with the entropy of
                 // code-point differences. Any two-character password scores 0, because each
                 // difference entropy is taken over a single value and is therefore 0.
-                var diff = KeyDiff(password) + Differency(password);
+                var diff = KeyDiff(password) + CharCodeDiff(password);
                 // Only a nonzero sum is divided. A zero sum leaves the product at zero.
                 if (Math.Abs(diff) > 0)
                 {
@@ -525,10 +525,10 @@ namespace PsrApi.Managers
                 // neighbouring keys give small differences. A character that is not found, or is
                 // found at index 0, keeps its character code.
                 diffByte[i] = password[i];
-                var diffFind = "^1234567890ß´qwertzuiopü+asdfghjklöä#<yxcvbnm,.-°!\"§$%&/()=?`QWERTZUIOPÜ*ASDFGHJKLÖÄ''>YXCVBNM;:_".IndexOf(password[i]);
-                if (diffFind > 0)
+                var keyIndex = "^1234567890ß´qwertzuiopü+asdfghjklöä#<yxcvbnm,.-°!\"§$%&/()=?`QWERTZUIOPÜ*ASDFGHJKLÖÄ''>YXCVBNM;:_".IndexOf(password[i]);
+                if (keyIndex > 0)
                 {
-                    diffByte[i] = diffFind;
+                    diffByte[i] = keyIndex;
                 }
             }
 
@@ -543,7 +543,7 @@ namespace PsrApi.Managers
             return Entropy(diffByte, length - 1);
         }
 
-        private double Differency(string password)
+        private double CharCodeDiff(string password)
         {
             var length = password.Length;
 
@@ -569,10 +569,10 @@ namespace PsrApi.Managers
             // Count table indexed by value. Negative differences are shifted up by the table
             // length, so -1 is counted at 65534.
             var table = new int[65535];
-            double entropydouble = 0;
+            double entropy = 0;
             if (length <= 0)
             {
-                return entropydouble;
+                return entropy;
             }
 
             for (var i = 0; i < length; i++)
@@ -592,12 +592,12 @@ namespace PsrApi.Managers
                     // Each distinct value with probability p adds minus p times log2 p. For
                     // example, the values 1, 1, 2, 2 over length 4 give p = 0.5 each and 1 bit in
                     // total.
-                    var b = Convert.ToDouble(table[a]) / Convert.ToDouble(length);
-                    entropydouble -= b * (Math.Log(b) / Math.Log(2));
+                    var probability = Convert.ToDouble(table[a]) / Convert.ToDouble(length);
+                    entropy -= probability * (Math.Log(probability) / Math.Log(2));
                 }
             }
 
-            return entropydouble;
+            return entropy;
         }
 
         private int[] GetPasswordBytes(string password)
